@@ -4,7 +4,7 @@ namespace auto
     {
         static void Main()
         {
-            using (var game = new Game1())
+            using (Game1 game = new Game1())
                 game.Run();
         }
     }
