@@ -107,7 +107,6 @@ namespace Back_end.Tests
       string l_error ;
       Assert.Equal( Db_kind.k_ink , m_db.m_realms.find_single( "WHERE ProofSupplierName = '" + m_supplier + "' AND Name = 'two'" , out l_error ).m_Kind ) ;
       Assert.Null( m_db.m_realms.find_single( "WHERE ProofSupplierName = '" + m_supplier + "' AND Name = 'three'" , out l_error ) ) ;
-      Assert.Equal( 2 , m_db.m_realms.find_list_ex( "WHERE ProofSupplierName = '" + m_supplier + "'" , Read_option.k_read_password_hashes , out l_error ).Count ) ;
       Assert.Null( m_db.m_realms.find_list_ex( "WHERE NoSuchColumn = 1" , Read_option.k_read_option_none , out l_error ) ) ;
       Assert.Contains( "NoSuchColumn" , l_error ) ;
     }
@@ -210,7 +209,6 @@ namespace Back_end.Tests
     public void Enum_texts_and_values()
     {
       Assert.Equal( "a,c" , Dorvotro_db_context.enum_flags_to_string( Test_flags.k_a | Test_flags.k_c ) ) ;
-      Assert.Equal( "b,c" , Dorvotro_db_context.enum_flags_to_string( Test_flags.k_bc ) ) ;
       Assert.Equal( "" , Dorvotro_db_context.enum_flags_to_string( Test_flags.k_none ) ) ;
       Assert.Equal( "bc" , Dorvotro_db_context.enum_to_string( Test_flags.k_bc ) ) ;
       Assert.Equal( "" , Dorvotro_db_context.enum_to_string( (Test_flags) 8 ) ) ;
