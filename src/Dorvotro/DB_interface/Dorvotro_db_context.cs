@@ -120,7 +120,7 @@ namespace Dorvotro.DB_interface
       string      l_return ;
       long        l_flag_value ;
       string      l_flag_name ;
-      long        l_enum_long_value = (long) get_enum_value_to_long( p_enum_type , p_enum_value ).Value ;
+      long        l_enum_long_value = get_enum_value_to_long( p_enum_type , p_enum_value ).Value ;
 
       l_flag_value = 1 ;
       l_return = "" ;
@@ -174,13 +174,11 @@ namespace Dorvotro.DB_interface
     }
     public static string enum_to_string<T>( T p_enum_value )
     {
-      string l_return = enum_to_string( typeof(T) , p_enum_value ) ;
-      return l_return ;
+      return enum_to_string( typeof(T) , p_enum_value ) ;
     }
     public static string enum_flags_to_string<T>( T p_enum_value )
     {
-      string l_return = enum_flags_to_string( typeof(T) , p_enum_value ) ;
-      return l_return ;
+      return enum_flags_to_string( typeof(T) , p_enum_value ) ;
     }
     /// <summary>
     /// Returns the first column of each row, or null on any failure with p_error_msg set.

@@ -19,8 +19,7 @@ namespace Dorvotro.DB_interface
 
         public static Dorvotro_db_set<TABLE_CLASS> Create(Dorvotro_db_context p_db_context)
         {
-            Dorvotro_db_set<TABLE_CLASS> retval = new Dorvotro_db_set<TABLE_CLASS>(p_db_context);
-            return retval;
+            return new Dorvotro_db_set<TABLE_CLASS>(p_db_context);
         }
 
         private List<Column_description>  m_column_list = new List<Column_description>();
@@ -186,21 +185,17 @@ namespace Dorvotro.DB_interface
 
                     p.SetValue(retval, db_value, null);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string error = e.Message;
                 }
             }
 
-            TABLE_CLASS the_row = retval;
-
-            return the_row;
+            return retval;
         }
 
         public TABLE_CLASS find_id(int p_id)
         {
-            TABLE_CLASS retval   = this.find_id(p_id, out string error);
-            return retval;
+            return this.find_id(p_id, out string error);
         }
 
         public TABLE_CLASS find_id(int p_id, out string p_error_msg)
@@ -245,14 +240,12 @@ namespace Dorvotro.DB_interface
 
         public List<TABLE_CLASS> find_list(string p_where_clause)
         {
-            List<TABLE_CLASS>    retval   = this.find_list_ex(p_where_clause, Read_option.k_read_option_none, out string error);
-            return retval;
+            return this.find_list_ex(p_where_clause, Read_option.k_read_option_none, out string error);
         }
 
         public List<TABLE_CLASS> find_list(string p_where_clause, out string p_error_msg)
         {
-            List<TABLE_CLASS>    retval   = find_list_ex(p_where_clause, Read_option.k_read_option_none, out p_error_msg);
-            return retval;
+            return find_list_ex(p_where_clause, Read_option.k_read_option_none, out p_error_msg);
         }
 
         public List<TABLE_CLASS> find_list_ex(string p_where_clause, Read_option p_options, out string p_error_msg)
@@ -282,9 +275,7 @@ namespace Dorvotro.DB_interface
                         if (!sql_result.Read())
                             break;
 
-                        TABLE_CLASS the_row   = this.parse_db_data(sql_result, p_options);
-
-                        retval.Add(the_row);
+                        retval.Add(this.parse_db_data(sql_result, p_options));
                     }
                 }
             }
@@ -649,8 +640,7 @@ namespace Dorvotro.DB_interface
 
                         else if (value != null)
                         {
-                            int    int_value    = (int)value;
-                            value_string    = int_value.ToString();
+                            value_string    = value.Value.ToString();
                         }
 
                         else
@@ -693,9 +683,7 @@ namespace Dorvotro.DB_interface
 
                         else if (value != null)
                         {
-                            UInt32    uint_value    = (UInt32)value;
-
-                            value_string    = uint_value.ToString();
+                            value_string    = value.Value.ToString();
                         }
 
                         else
@@ -736,8 +724,7 @@ namespace Dorvotro.DB_interface
 
                         else if (value != null)
                         {
-                            byte    value_byte    = (byte)value;
-                            value_string    = value_byte.ToString();
+                            value_string    = value.Value.ToString();
                         }
 
                         else
@@ -778,8 +765,7 @@ namespace Dorvotro.DB_interface
 
                         else if (value != null)
                         {
-                            sbyte    value_byte    = (sbyte)value;
-                            value_string    = value_byte.ToString();
+                            value_string    = value.Value.ToString();
                         }
 
                         else
@@ -820,8 +806,7 @@ namespace Dorvotro.DB_interface
 
                         else if (value != null)
                         {
-                            float   float_value   = (float)value;
-                            value_string    = float_value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            value_string    = value.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         else
@@ -869,8 +854,7 @@ namespace Dorvotro.DB_interface
                         {
                             if (the_property_info.m_default_value != null)
                             {
-                                long? new_enum_value_long   = Dorvotro_db_context.get_enum_value_to_long(pt, the_property_info.m_default_value);
-                                long  new_long              = new_enum_value_long.Value;
+                                long  new_long              = Dorvotro_db_context.get_enum_value_to_long(pt, the_property_info.m_default_value).Value;
 
                                 if (new_long != 0)
                                 {
@@ -904,8 +888,7 @@ namespace Dorvotro.DB_interface
 
                         else
                         {
-                            string  temp    = Basics.convert_bin_to_hex(binary_value);
-                            value_string    = "x'" + temp + '\'';
+                            value_string    = "x'" + Basics.convert_bin_to_hex(binary_value) + '\'';
                         }
                     }
 
@@ -990,12 +973,10 @@ namespace Dorvotro.DB_interface
                     sql.Append(update_sql.ToString());
                 }
 
-                int             temp_insert_id  = 0;
-
                 OdbcConnection cxn = Odbc_intf.get_persistent_connection(m_db_context.m_odbc_connection_string, out p_error_msg);
 
                 if (cxn != null)
-                    temp_insert_id    = Odbc_intf.db_nonquery_ex(cxn, sql.ToString(), ref p_error_msg);
+                    Odbc_intf.db_nonquery_ex(cxn, sql.ToString(), ref p_error_msg);
 
                 if ((p_options & Db_xqt_options.k_get_insert_id) != 0 && string.IsNullOrEmpty(p_error_msg))
                 {
@@ -1043,8 +1024,7 @@ namespace Dorvotro.DB_interface
         /// <returns></returns>
         public bool add_record(TABLE_CLASS p_object, string p_update_if_exists_fields, out string p_error_msg)
         {
-            bool retval = this.db_operation(p_object, 0, 0, p_update_if_exists_fields, out p_error_msg);
-            return retval;
+            return this.db_operation(p_object, 0, 0, p_update_if_exists_fields, out p_error_msg);
         }
 
         public bool insert_record(TABLE_CLASS p_object, int p_user_id, out string p_error_msg)
@@ -1054,33 +1034,22 @@ namespace Dorvotro.DB_interface
             if (p_user_id != 0)
                 options |=   Db_xqt_options.k_set_modify | Db_xqt_options.k_set_create;
 
-            bool retval         = this.db_operation(p_object, options, p_user_id, null, out p_error_msg);
-
-            return retval;
+            return this.db_operation(p_object, options, p_user_id, null, out p_error_msg);
         }
 
         public bool insert_record(TABLE_CLASS p_object, out string p_error_msg)
         {
-            Db_xqt_options  options = Db_xqt_options.k_get_insert_id;
-            bool            retval  = this.db_operation(p_object, options, 0, null, out p_error_msg);
-
-            return retval;
+            return this.db_operation(p_object, Db_xqt_options.k_get_insert_id, 0, null, out p_error_msg);
         }
 
         public bool insert_ignore_record(TABLE_CLASS p_object, out string p_error_msg)
         {
-            Db_xqt_options  options = Db_xqt_options.k_do_insert_ignore;
-            bool            retval  = this.db_operation(p_object, options, 0, null, out p_error_msg);
-
-            return retval;
+            return this.db_operation(p_object, Db_xqt_options.k_do_insert_ignore, 0, null, out p_error_msg);
         }
 
         public bool replace_record(TABLE_CLASS p_object, out string p_error_msg)
         {
-            Db_xqt_options  options = Db_xqt_options.k_get_insert_id | Db_xqt_options.k_do_replace;
-            bool            retval  = this.db_operation(p_object, options, 0, null, out p_error_msg);
-
-            return retval;
+            return this.db_operation(p_object, Db_xqt_options.k_get_insert_id | Db_xqt_options.k_do_replace, 0, null, out p_error_msg);
         }
 
         public bool update_record(TABLE_CLASS p_object, int p_user_id, out string p_error_msg)
@@ -1090,16 +1059,12 @@ namespace Dorvotro.DB_interface
             if (p_user_id != 0)
                 options |=  Db_xqt_options.k_set_modify;
 
-            bool    retval          = this.db_operation(p_object, options, p_user_id, null, out p_error_msg);
-            return  retval;
+            return this.db_operation(p_object, options, p_user_id, null, out p_error_msg);
         }
 
         public bool update_record(TABLE_CLASS p_object, out string p_error_msg)
         {
-            Db_xqt_options  options = Db_xqt_options.k_do_update;
-            bool            retval  = this.db_operation(p_object, options, 0, null, out p_error_msg);
-
-            return retval;
+            return this.db_operation(p_object, Db_xqt_options.k_do_update, 0, null, out p_error_msg);
         }
 
         /// <summary>
@@ -1110,21 +1075,14 @@ namespace Dorvotro.DB_interface
         /// 
         public bool delete_record(TABLE_CLASS p_object)
         {
-            Db_xqt_options  options = Db_xqt_options.k_do_delete;
-            bool            retval  = this.db_operation(p_object, options, 0, null, out _);
-
-            return retval;
+            return this.db_operation(p_object, Db_xqt_options.k_do_delete, 0, null, out _);
         }
 
         public bool delete_record_list(List<TABLE_CLASS> p_object)
         {
-            Db_xqt_options  options = Db_xqt_options.k_do_delete;
-
             foreach (TABLE_CLASS obj in p_object)
             {
-                bool success = this.db_operation(obj, options, 0, null, out _);
-
-                if (!success)
+                if (!this.db_operation(obj, Db_xqt_options.k_do_delete, 0, null, out _))
                     return false;
             }
 
@@ -1133,9 +1091,7 @@ namespace Dorvotro.DB_interface
 
         public bool delete_record_with_where(string p_where_clause)
         {
-            bool retval = this.delete_record_with_where_clause(p_where_clause, out string out_msg);
-
-            return retval;
+            return this.delete_record_with_where_clause(p_where_clause, out string out_msg);
         }
 
         public bool delete_record_with_where_clause(string p_where_clause, out string p_error_msg)
@@ -1173,8 +1129,7 @@ namespace Dorvotro.DB_interface
         /// 
         public int update_by_sql(string p_sql_string)
         {
-            int retval                  = this.update_by_sql(p_sql_string, out string error);
-            return  retval;
+            return this.update_by_sql(p_sql_string, out string error);
         }
 
         public int update_by_sql(string p_sql_string, out string p_error_msg)
@@ -1201,7 +1156,7 @@ namespace Dorvotro.DB_interface
 
             if (!string.IsNullOrEmpty(string_set))
             {
-                string[] enum_values    = ((string)p_db_value).Split(',');
+                string[] enum_values    = string_set.Split(',');
 
                 for (int i = 0; i < enum_values.Length; i++)
                 {
