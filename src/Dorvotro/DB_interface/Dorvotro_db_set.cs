@@ -380,7 +380,7 @@ namespace Dorvotro.DB_interface
             string[]        key_strings     = new string[6];
             Property_info   id_column       = null;
             bool            first_time      = true;
-            bool            first_time2     = true;
+            bool            first_update_field = true;
 
             for (int i = 0; i < m_property_info.Length; i++)
             {
@@ -610,17 +610,17 @@ namespace Dorvotro.DB_interface
 
                     else if (pt == typeof(DateTime))
                     {
-                        string  cndl_hack =  the_property_info.m_default_value as string;
+                        string  default_string  =  the_property_info.m_default_value as string;
 
-                        if (cndl_hack != "CURRENT_TIMESTAMP")
+                        if (default_string != "CURRENT_TIMESTAMP")
                         {
                             // special hack
-                            DateTime    datetime_hack_value  = (DateTime)pi.GetValue(p_object, null);
+                            DateTime    datetime_value  = (DateTime)pi.GetValue(p_object, null);
 
                             if (the_property_info.m_is_date_only)
-                                value_string = datetime_hack_value.ToString("'\"'yyyy'-'MM'-'dd'\"'");
+                                value_string = datetime_value.ToString("'\"'yyyy'-'MM'-'dd'\"'");
                             else
-                                value_string = datetime_hack_value.ToString("'\"'yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'ffffff'\"'");
+                                value_string = datetime_value.ToString("'\"'yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'ffffff'\"'");
                         }
                     }
 
@@ -836,7 +836,7 @@ namespace Dorvotro.DB_interface
                     else if (the_property_info.m_enum_property != null)
                     {
                         object  enum_object = pi.GetValue(p_object, null);
-                        long? use_it        = Dorvotro_db_context.get_enum_value_to_long(pt, enum_object);
+                        long? enum_long_value   = Dorvotro_db_context.get_enum_value_to_long(pt, enum_object);
 
                         // mysql requires the passage of enum strings
                         if (the_property_info.m_enum_is_flags)
@@ -850,7 +850,7 @@ namespace Dorvotro.DB_interface
                                 value_string    = "NULL";
                         }
 
-                        else if (no_create_update && (!use_it.HasValue || use_it.Value == 0))
+                        else if (no_create_update && (!enum_long_value.HasValue || enum_long_value.Value == 0))
                         {
                             if (the_property_info.m_default_value != null)
                             {
@@ -913,9 +913,9 @@ namespace Dorvotro.DB_interface
                         {
                             if (Array.IndexOf(update_fields, the_property_info.m_db_field_name) >= 0)
                             {
-                                if (!first_time2)
+                                if (!first_update_field)
                                     update_sql.Append(", ");
-                                first_time2 = false;
+                                first_update_field = false;
 
                                 update_sql.Append(the_property_info.m_db_field_name);
                                 update_sql.Append(" = ");
@@ -967,7 +967,7 @@ namespace Dorvotro.DB_interface
                     }
                 }
 
-                else if (!first_time2)
+                else if (!first_update_field)
                 {
                     sql.Append(" ON DUPLICATE KEY UPDATE ");
                     sql.Append(update_sql.ToString());
@@ -1160,8 +1160,8 @@ namespace Dorvotro.DB_interface
 
                 for (int i = 0; i < enum_values.Length; i++)
                 {
-                    if (p_property_info.m_enum_values_map.TryGetValue(enum_values[i], out long shift_value))
-                        value_long      |= shift_value;
+                    if (p_property_info.m_enum_values_map.TryGetValue(enum_values[i], out long member_value))
+                        value_long      |= member_value;
                 }
             }
 
