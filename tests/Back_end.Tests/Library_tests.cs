@@ -16,6 +16,8 @@ namespace Back_end.Tests
     [Key] public int m_ID { get ; set ; }
     public string m_Name { get ; set ; }
     [Password] public string m_Secret { get ; set ; }
+    public uint m_Visits { get ; set ; }
+    [DefaultValue(Test_flags.k_b)] public Test_flags m_Flags { get ; set ; }
   }
 
   [Flags]
@@ -112,12 +114,15 @@ namespace Back_end.Tests
     }
 
     [Fact]
-    public void Password_column_is_written_through_PASSWORD_and_read_only_on_request()
+    public void Insert_hashes_the_password_and_writes_the_flags_default_and_find_converts_an_int_to_uint()
     {
-      Assert.True( m_db.simple_non_query( "CREATE TABLE IF NOT EXISTS TAccount (ID INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(40), Secret VARCHAR(41))" ) ) ;
-      Assert.True( m_db.m_accounts.insert_record( new Account { m_Name = m_supplier , m_Secret = "pw" } , out string l_error ) , l_error ) ;
+      Assert.True( m_db.simple_non_query( "CREATE TABLE IF NOT EXISTS TAccount (ID INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(40), Secret VARCHAR(41), Visits INT, Flags SET('a','b','c','bc') NOT NULL)" ) ) ;
+      Assert.True( m_db.m_accounts.insert_record( new Account { m_Name = m_supplier , m_Secret = "pw" , m_Visits = 3 } , out string l_error ) , l_error ) ;
       string l_where = "WHERE Name = '" + m_supplier + "' AND Secret = PASSWORD('pw')" ;
-      Assert.Null( m_db.m_accounts.find_list( l_where )[0].m_Secret ) ;
+      Account l_read = m_db.m_accounts.find_list( l_where )[0] ;
+      Assert.Null( l_read.m_Secret ) ;
+      Assert.Equal( 3u , l_read.m_Visits ) ;
+      Assert.Equal( Test_flags.k_b , l_read.m_Flags ) ;
       Assert.StartsWith( "*" , m_db.m_accounts.find_list_ex( l_where , Read_option.k_read_password_hashes , out l_error )[0].m_Secret ) ;
     }
 
@@ -140,6 +145,11 @@ namespace Back_end.Tests
       Assert.Single( l_rows ) ;
       Assert.Equal( "d" , l_rows[0].m_RuleParameter ) ;
       Assert.Equal( l_replacement.m_ID , l_rows[0].m_ID ) ;
+
+      l_rows[0].m_Name = "renamed" ;
+      Assert.True( m_db.m_realms.replace_record( l_rows[0] , out l_error ) , l_error ) ;
+      Assert.Equal( new[] { "renamed" } , mine().ConvertAll( r => r.m_Name ) ) ;
+      Assert.Equal( l_replacement.m_ID , mine()[0].m_ID ) ;
     }
 
     [Fact]

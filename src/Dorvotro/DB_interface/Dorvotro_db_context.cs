@@ -192,31 +192,36 @@ namespace Dorvotro.DB_interface
       if ( l_connection == null )
         return null ;
 
-      using ( OdbcDataReader l_data_reader = Odbc_intf.db_query_ex( l_connection , p_query , ref p_error_msg ) )
+      try
       {
-        if ( ! string.IsNullOrEmpty( p_error_msg) )
-          l_func_return = false ;
-        else 
+        using ( OdbcDataReader l_data_reader = Odbc_intf.db_query_ex( l_connection , p_query , ref p_error_msg ) )
         {
-          while ( l_data_reader.Read() )
+          if ( ! string.IsNullOrEmpty( p_error_msg) )
+            l_func_return = false ;
+          else 
           {
-            object l_sql_value = l_data_reader[0] ;
-            // The value must be a boxed int exactly. Long, short or DBNull values fail the whole
-            // query rather than being converted.
-            if ( ! ( l_sql_value is int ) )
+            while ( l_data_reader.Read() )
             {
-              p_error_msg = "Query does not produce int." ;
-              l_func_return = false ;
-              break ;
+              object l_sql_value = l_data_reader[0] ;
+              // The value must be a boxed int exactly. Long, short or DBNull values fail the whole
+              // query rather than being converted.
+              if ( ! ( l_sql_value is int ) )
+              {
+                p_error_msg = "Query does not produce int." ;
+                l_func_return = false ;
+                break ;
+              }
+              l_return.Add( (int) l_sql_value ) ;
             }
-            l_return.Add( (int) l_sql_value ) ;
           }
         }
       }
-
-      // The connection goes back to the pool before the null result on failure, so it is returned
-      // on both paths.
-      Odbc_intf.return_persistent_connection( l_connection ) ;
+      finally
+      {
+        // The connection goes back to the pool before the null result on failure, and when
+        // reading throws, so it is returned on every path.
+        Odbc_intf.return_persistent_connection( l_connection ) ;
+      }
       if ( ! l_func_return )
         return null ;
       return l_return ;

@@ -183,7 +183,7 @@ namespace Dorvotro.DB_interface
                         continue;
                     }
 
-                    p.SetValue(retval, db_value, null);
+                    p.SetValue(retval, pt.IsInstanceOfType(db_value) ? db_value : Convert.ChangeType(db_value, Nullable.GetUnderlyingType(pt) ?? pt, System.Globalization.CultureInfo.InvariantCulture), null);
                 }
                 catch (Exception)
                 {
@@ -228,9 +228,9 @@ namespace Dorvotro.DB_interface
             {
                 if (sql_result != null)
                     sql_result.Dispose();
-            }
 
-            Odbc_intf.return_persistent_connection(cxn);
+                Odbc_intf.return_persistent_connection(cxn);
+            }
 
             if (success)
                 return retval;
@@ -284,9 +284,9 @@ namespace Dorvotro.DB_interface
             {
                 if (sql_result != null)
                     sql_result.Dispose();
-            }
 
-            Odbc_intf.return_persistent_connection(cxn);
+                Odbc_intf.return_persistent_connection(cxn);
+            }
 
             if (success)
                 return retval;
@@ -428,7 +428,8 @@ namespace Dorvotro.DB_interface
                                     id_column = the_property_info;
                                 }
 
-                                special_value_set   = true;
+                                // a replace names the row it replaces by a set ID
+                                special_value_set   = value == 0 || (p_options & Db_xqt_options.k_do_replace) == 0;
                             }
                         }
 
@@ -862,7 +863,7 @@ namespace Dorvotro.DB_interface
 
                                     // this is inefficient but will probably only happen once per run
                                     if (the_property_info.m_enum_is_flags)
-                                        value_string    = Dorvotro_db_context.enum_flags_to_string(pt, enum_object);
+                                        value_string    = Dorvotro_db_context.enum_flags_to_string(pt, new_long);
                                     else
                                         value_string    = Dorvotro_db_context.enum_to_string(pt, new_long);
                                 }
