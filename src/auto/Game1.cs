@@ -99,8 +99,12 @@ namespace auto
             KeyboardState estado = Keyboard.GetState();
 
            
-            // The sunflower moves only once contador changes, on the frame after a catch. contador
-            // 0 has no case, so after a reset the sunflower keeps its last X of 500.
+            // The sunflower moves only once contador changes, on the frame after a catch. After a
+            // reset contador 0 sends it back to its first X of 650.
+            if (contador == 0)
+            {
+                pgirasol.X = 650;
+            }
             if (contador == 1)
             {
                 pgirasol.X = 550;
